@@ -105,8 +105,12 @@ public class SetupFormTests : IDisposable
 
         Action.PerformClick();
 
-        Assert.Equal("\"" + target + "\"", Options()["OPEN2"]);
-        Assert.Equal(3, Options().Count);
+        Assert.Equal(new Dictionary<string, string>
+        {
+            ["open"] = "\"/other/solver.xlam\"",
+            ["Open1"] = "\"/other/tools.xlam\"",
+            ["OPEN2"] = "\"" + target + "\"",
+        }, Options());
     }
 
     [Fact]
@@ -156,7 +160,6 @@ public class SetupFormTests : IDisposable
     {
         string excel = Path.Combine(config, "EXCEL");
         File.Copy("/bin/sleep", excel);
-        Process.Start("chmod", $"+x \"{excel}\"").WaitForExit();
         using (var running = Process.Start(excel, "60"))
             try
             {
